@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)] //OLS_DEVICE is one for the whole process
@@ -69,6 +70,31 @@ tsc 2000
 
             Assert.False(Init(dts, Nehalem.Replace("0x756E6547", "0x68747541"))); //AuthenticAMD
             Assert.Equal("No Intel Processor!", dts.LastError);
+        }
+
+        [Fact]
+        public void Init_MeasuresMaxClockWithTsc()
+        {
+            IntelDTS dts = new IntelDTS();
+
+            Assert.True(Init(dts, Nehalem, initBusClock: true), dts.LastError);
+            Assert.Equal(2000, dts.max_clock, 2000 * 0.02); //the device's TSC rate
+
+            dts.Refresh(100);
+            Assert.Equal(2000 * 12 / 20, dts.CurrentClock, 1200 * 0.02);
+        }
+
+        [Fact]
+        public void Refresh_ScalesCurrentClockByRealtimeClock()
+        {
+            IntelDTS dts = new IntelDTS();
+
+            Assert.True(Init(dts, Nehalem, realtimeClock: true), dts.LastError);
+            dts.Refresh(100); //starts the measurement
+            Thread.Sleep(200);
+            dts.Refresh(100);
+
+            Assert.Equal(2000 * 12 / 20, dts.CurrentClock, 1200 * 0.02);
         }
 
         [Fact]
