@@ -183,12 +183,14 @@ tsc 2000
         }
 
         [Fact]
-        public void DeInit_ReleasesDriver()
+        public void Dispose_ReleasesDriver()
         {
             IntelDTS dts = new IntelDTS();
 
-            Assert.True(Init(dts, Nehalem + "msr 0x19C 0x88370000"), dts.LastError);
-            dts.DeInit();
+            using (dts)
+            {
+                Assert.True(Init(dts, Nehalem + "msr 0x19C 0x88370000"), dts.LastError);
+            }
             dts.Refresh(100);
 
             Assert.Equal(0, dts.CoreCount);

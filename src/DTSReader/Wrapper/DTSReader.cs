@@ -101,7 +101,7 @@ namespace IntelDTSReader
 
         public void Dispose()
         {
-
+            DeInit();
         }
         
         private float GetAverage(double Clock, int Count) //calculate an average of a fixed length
