@@ -4,7 +4,8 @@
 //   cpuid LEAF EAX EBX ECX EDX     a CPUID leaf
 //   msr INDEX VALUE [VALUE ...]    a 64 bit MSR value, or one per logical processor
 //   hwmon REGISTER VALUE           a register of the hardware monitor behind the ports 0x295/0x296
-//   tsc MHZ                        the rate at which the time stamp counter counts
+//   tsc MHZ [COUNT]                the rate at which the time stamp counter counts, and its count
+//                                  when the driver is loaded
 // Numbers are decimal or 0x hex, # starts a comment. What the file does not give reads 0.
 using System;
 using System.Collections.Generic;
@@ -33,6 +34,7 @@ namespace OpenLibSys
         private byte hwmon_index = 0;
 
         private double tsc_mhz = 0;
+        private ulong tsc_count = 0;
         private long tsc_start = Stopwatch.GetTimestamp(); //the counter starts when the driver is loaded
 
         private OlsDllStatus status = OlsDllStatus.OLS_DEVICE_NOT_SET;
@@ -87,6 +89,7 @@ namespace OpenLibSys
                         break;
                     case "tsc":
                         tsc_mhz = double.Parse(f[1], CultureInfo.InvariantCulture);
+                        tsc_count = f.Length > 2 ? Number(f[2]) : 0;
                         break;
                 }
             }
@@ -176,7 +179,7 @@ namespace OpenLibSys
 
         public void Rdtsc(ref uint eax, ref uint edx)
         {
-            ulong tsc = (ulong)((Stopwatch.GetTimestamp() - tsc_start) * tsc_mhz * 1000000.0 / Stopwatch.Frequency);
+            ulong tsc = tsc_count + (ulong)((Stopwatch.GetTimestamp() - tsc_start) * tsc_mhz * 1000000.0 / Stopwatch.Frequency);
 
             eax = (uint)tsc;
             edx = (uint)(tsc >> 32);

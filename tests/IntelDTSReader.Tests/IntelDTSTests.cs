@@ -10,7 +10,8 @@ namespace IntelDTSReader.Tests
 {
     public class IntelDTSTests
     {
-        //GenuineIntel Nehalem: 4 cores, DTS, fixed counters, ratio 20 at 133 MHz, current ratio 12, IT87
+        //GenuineIntel Nehalem: 4 cores, DTS, fixed counters, ratio 20 at 133 MHz, current ratio 12, IT87,
+        //performance counters and TSC past 32 bits
         private const string Nehalem = @"
 cpuid 0x0 0xB 0x756E6547 0x6C65746E 0x49656E69
 cpuid 0x1 0x106A5
@@ -19,15 +20,15 @@ cpuid 0x6 0x1
 cpuid 0xA 0x3
 msr 0xCE 0x1400
 msr 0x198 0xC
-msr 0x30A 900000000
-msr 0x30B 1000000000
-msr 0xE8 750000000
-msr 0xE7 1000000000
+msr 0x30A 9000000000
+msr 0x30B 10000000000
+msr 0xE8 7500000000
+msr 0xE7 10000000000
 hwmon 0x58 0x90
 hwmon 0x0D 0xC2
 hwmon 0x18 0x01
 hwmon 0x20 0x4B
-tsc 2000
+tsc 2000 0x7FFFFFFF00000000
 ";
 
         private static bool Init(IntelDTS dts, string device, bool initBusClock = false, bool realtimeClock = false, bool usePerformanceCounter = false)

@@ -329,7 +329,7 @@ namespace IntelDTSReader
             long frequency;
             QueryPerformanceFrequency(out frequency);
 
-            start_rdtsc = Convert.ToUInt64(high ^ low); //combine them
+            start_rdtsc = Convert.ToUInt64(((UInt64)high << 32) | low); //combine them
 
             double elapsedTime = (double)(end_qpc - g_start_qpc) / frequency;
 
@@ -342,7 +342,7 @@ namespace IntelDTSReader
 
             QueryPerformanceCounter(out g_start_qpc);
 
-            g_start_rdtsc = Convert.ToUInt64(high ^ low);
+            g_start_rdtsc = Convert.ToUInt64(((UInt64)high << 32) | low);
 
             return last_clock; //always return the last result
         }
@@ -381,7 +381,7 @@ namespace IntelDTSReader
 
                     QueryPerformanceCounter(out start_qpc);
 
-                    start_rdtsc = Convert.ToUInt64(high ^ low); //combine them
+                    start_rdtsc = Convert.ToUInt64(((UInt64)high << 32) | low); //combine them
 
                     DateTime sw = DateTime.Now;
 
@@ -396,7 +396,7 @@ namespace IntelDTSReader
 
                     QueryPerformanceFrequency(out frequency);
 
-                    end_rdtsc = Convert.ToUInt64(high ^ low); //combine them
+                    end_rdtsc = Convert.ToUInt64(((UInt64)high << 32) | low); //combine them
 
                     elapsedTime = (double)(end_qpc - start_qpc) / frequency;
 
@@ -455,7 +455,7 @@ namespace IntelDTSReader
         {
             uint eax = 0, edx = 0;
 
-            ols.RdmsrEx(IA32_THERM_STATUS, ref eax, ref edx, (UIntPtr)(ulong)(1 << iCoreIndex));
+            ols.RdmsrEx(IA32_THERM_STATUS, ref eax, ref edx, (UIntPtr)(ulong)(1UL << iCoreIndex));
 
             int abs = (int)LoByte(HiWord(eax));
 
@@ -518,8 +518,8 @@ namespace IntelDTSReader
             ols.Rdmsr(IA32_FIXED_CTR1, ref apref_eax, ref apref_edx); //IA32_APERF equivalent
             ols.Rdmsr(IA32_FIXED_CTR2, ref mperf_eax, ref mperf_edx); //IA32_MPERF equivalent
 
-            UInt64 a = Convert.ToUInt64(apref_edx ^ apref_eax);                        //combine them
-            UInt64 m = Convert.ToUInt64(mperf_edx ^ mperf_eax);
+            UInt64 a = Convert.ToUInt64(((UInt64)apref_edx << 32) | apref_eax);                        //combine them
+            UInt64 m = Convert.ToUInt64(((UInt64)mperf_edx << 32) | mperf_eax);
 
             //clear
             ols.Wrmsr(IA32_FIXED_CTR1, 0, 0);
@@ -543,8 +543,8 @@ namespace IntelDTSReader
             ols.Rdmsr(IA32_APERF, ref aperf_eax, ref aperf_edx);
             ols.Rdmsr(IA32_MPERF, ref mperf_eax, ref mperf_edx);
 
-            UInt64 a = Convert.ToUInt64(aperf_edx ^ aperf_eax);                        //combine them
-            UInt64 m = Convert.ToUInt64(mperf_edx ^ mperf_eax);
+            UInt64 a = Convert.ToUInt64(((UInt64)aperf_edx << 32) | aperf_eax);                        //combine them
+            UInt64 m = Convert.ToUInt64(((UInt64)mperf_edx << 32) | mperf_eax);
 
             //clear
             ols.Wrmsr(IA32_APERF, 0, 0);
