@@ -83,7 +83,7 @@ class HardwareMonitor_IT87X
     }
 }
 
-class HardwareMonitor_W83726HF
+class HardwareMonitor_W83627HF
 {
     //SuperIO Constants
     OpenLibSys.Ols ols;
@@ -96,7 +96,7 @@ class HardwareMonitor_W83726HF
         "System", "CPU", "Temp3"
     };
 
-    public HardwareMonitor_W83726HF(OpenLibSys.Ols OLS)
+    public HardwareMonitor_W83627HF(OpenLibSys.Ols OLS)
     {
         ols = OLS;
     }
