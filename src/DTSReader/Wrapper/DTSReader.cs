@@ -319,7 +319,7 @@ namespace IntelDTSReader
         public double GetRealtimeClock_RDTSC( ) //get lastest freq using high frequency counters
         {
             uint low = 0, high = 0;
-            UInt64 start_rdtsc = 0;
+            UInt64 end_rdtsc = 0;
 
             ols.Rdtsc(ref low, ref high);
 
@@ -329,13 +329,13 @@ namespace IntelDTSReader
             long frequency;
             QueryPerformanceFrequency(out frequency);
 
-            start_rdtsc = Convert.ToUInt64(((UInt64)high << 32) | low); //combine them
+            end_rdtsc = Convert.ToUInt64(((UInt64)high << 32) | low); //combine them
 
             double elapsedTime = (double)(end_qpc - g_start_qpc) / frequency;
 
-            double real_clock = (double)((start_rdtsc - g_start_rdtsc) / elapsedTime / 1000000.0); // in MHz                        
+            double real_clock = (double)((end_rdtsc - g_start_rdtsc) / elapsedTime / 1000000.0); // in MHz                        
 
-            if (start_rdtsc > g_start_rdtsc && end_qpc > g_start_qpc && real_clock > 33)
+            if (end_rdtsc > g_start_rdtsc && end_qpc > g_start_qpc && real_clock > 33)
                 last_clock = real_clock; //we're good and save this result
 
             ols.Rdtsc(ref low, ref high);
@@ -512,13 +512,13 @@ namespace IntelDTSReader
             eax |= 0x330; //816
             ols.Wrmsr(IA32_FIXED_CTR_CTRL, eax, edx);
 
-            uint apref_eax = 0, apref_edx = 0;
+            uint aperf_eax = 0, aperf_edx = 0;
             uint mperf_eax = 0, mperf_edx = 0;
 
-            ols.Rdmsr(IA32_FIXED_CTR1, ref apref_eax, ref apref_edx); //IA32_APERF equivalent
+            ols.Rdmsr(IA32_FIXED_CTR1, ref aperf_eax, ref aperf_edx); //IA32_APERF equivalent
             ols.Rdmsr(IA32_FIXED_CTR2, ref mperf_eax, ref mperf_edx); //IA32_MPERF equivalent
 
-            UInt64 a = Convert.ToUInt64(((UInt64)apref_edx << 32) | apref_eax);                        //combine them
+            UInt64 a = Convert.ToUInt64(((UInt64)aperf_edx << 32) | aperf_eax);                        //combine them
             UInt64 m = Convert.ToUInt64(((UInt64)mperf_edx << 32) | mperf_eax);
 
             //clear
