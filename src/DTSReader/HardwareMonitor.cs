@@ -56,7 +56,7 @@ class HardwareMonitor_IT87X
         get
         {
             ols.WriteIoPortByte(idx_reg, 0x20);
-            return (float)(ols.ReadIoPortByte(data_reg) * 16.0f / 1000.0f);
+            return ols.ReadIoPortByte(data_reg) * 16.0f / 1000.0f;
         }
     }
 

@@ -196,7 +196,7 @@ namespace IntelDTSReader
 
             if (nehalem == true)
             {
-                fFID = (float)LoWord(eax);
+                fFID = LoWord(eax);
             }
 
             return fFID;
@@ -329,11 +329,11 @@ namespace IntelDTSReader
             long frequency;
             QueryPerformanceFrequency(out frequency);
 
-            end_rdtsc = Convert.ToUInt64(((UInt64)high << 32) | low); //combine them
+            end_rdtsc = ((UInt64)high << 32) | low; //combine them
 
             double elapsedTime = (double)(end_qpc - g_start_qpc) / frequency;
 
-            double real_clock = (double)((end_rdtsc - g_start_rdtsc) / elapsedTime / 1000000.0); // in MHz                        
+            double real_clock = (end_rdtsc - g_start_rdtsc) / elapsedTime / 1000000.0; // in MHz                        
 
             if (end_rdtsc > g_start_rdtsc && end_qpc > g_start_qpc && real_clock > 33)
                 last_clock = real_clock; //we're good and save this result
@@ -342,7 +342,7 @@ namespace IntelDTSReader
 
             QueryPerformanceCounter(out g_start_qpc);
 
-            g_start_rdtsc = Convert.ToUInt64(((UInt64)high << 32) | low);
+            g_start_rdtsc = ((UInt64)high << 32) | low;
 
             return last_clock; //always return the last result
         }
@@ -381,7 +381,7 @@ namespace IntelDTSReader
 
                     QueryPerformanceCounter(out start_qpc);
 
-                    start_rdtsc = Convert.ToUInt64(((UInt64)high << 32) | low); //combine them
+                    start_rdtsc = ((UInt64)high << 32) | low; //combine them
 
                     DateTime sw = DateTime.Now;
 
@@ -396,11 +396,11 @@ namespace IntelDTSReader
 
                     QueryPerformanceFrequency(out frequency);
 
-                    end_rdtsc = Convert.ToUInt64(((UInt64)high << 32) | low); //combine them
+                    end_rdtsc = ((UInt64)high << 32) | low; //combine them
 
                     elapsedTime = (double)(end_qpc - start_qpc) / frequency;
 
-                    max_clock = (double)((end_rdtsc - start_rdtsc) / elapsedTime / 1000000.0); // in MHz
+                    max_clock = (end_rdtsc - start_rdtsc) / elapsedTime / 1000000.0; // in MHz
 
                     stop++;
                 }
@@ -455,7 +455,7 @@ namespace IntelDTSReader
         {
             uint eax = 0, edx = 0;
 
-            ols.RdmsrEx(IA32_THERM_STATUS, ref eax, ref edx, (UIntPtr)(ulong)(1UL << iCoreIndex));
+            ols.RdmsrEx(IA32_THERM_STATUS, ref eax, ref edx, (UIntPtr)(1UL << iCoreIndex));
 
             int abs = (int)LoByte(HiWord(eax));
 
@@ -481,7 +481,7 @@ namespace IntelDTSReader
         {
             uint eax = 0, ebx = 0, ecx = 0, edx = 0;
 
-            ols.Cpuid(0x00000000A, ref eax, ref ebx, ref ecx, ref edx);
+            ols.Cpuid(0x0000000A, ref eax, ref ebx, ref ecx, ref edx);
 
             return ((eax & 0xFF) > 1);
         }
@@ -518,8 +518,8 @@ namespace IntelDTSReader
             ols.Rdmsr(IA32_FIXED_CTR1, ref aperf_eax, ref aperf_edx); //IA32_APERF equivalent
             ols.Rdmsr(IA32_FIXED_CTR2, ref mperf_eax, ref mperf_edx); //IA32_MPERF equivalent
 
-            UInt64 a = Convert.ToUInt64(((UInt64)aperf_edx << 32) | aperf_eax);                        //combine them
-            UInt64 m = Convert.ToUInt64(((UInt64)mperf_edx << 32) | mperf_eax);
+            UInt64 a = ((UInt64)aperf_edx << 32) | aperf_eax;                        //combine them
+            UInt64 m = ((UInt64)mperf_edx << 32) | mperf_eax;
 
             //clear
             ols.Wrmsr(IA32_FIXED_CTR1, 0, 0);
@@ -543,8 +543,8 @@ namespace IntelDTSReader
             ols.Rdmsr(IA32_APERF, ref aperf_eax, ref aperf_edx);
             ols.Rdmsr(IA32_MPERF, ref mperf_eax, ref mperf_edx);
 
-            UInt64 a = Convert.ToUInt64(((UInt64)aperf_edx << 32) | aperf_eax);                        //combine them
-            UInt64 m = Convert.ToUInt64(((UInt64)mperf_edx << 32) | mperf_eax);
+            UInt64 a = ((UInt64)aperf_edx << 32) | aperf_eax;                        //combine them
+            UInt64 m = ((UInt64)mperf_edx << 32) | mperf_eax;
 
             //clear
             ols.Wrmsr(IA32_APERF, 0, 0);
